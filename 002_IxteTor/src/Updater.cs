@@ -94,7 +94,7 @@ namespace IxteTor
             // the version, with no credentials, query or fragment. The hash must be 64 hex digits
             // and the size must be from 1 byte up to MaxPackage (32 MiB).
             if (m == null || !System.Version.TryParse(m.version, out v) || !Uri.TryCreate(m.url, UriKind.Absolute, out uri) ||
-                uri.Scheme != "https" || uri.Host != "socialz-updates.example" || !uri.IsDefaultPort || !string.IsNullOrEmpty(uri.UserInfo) ||
+                uri.Scheme != "https" || uri.Host != "socialz.selrovan.co.uk" || !uri.IsDefaultPort || !string.IsNullOrEmpty(uri.UserInfo) ||
                 !string.IsNullOrEmpty(uri.Query) || !string.IsNullOrEmpty(uri.Fragment) ||
                 uri.AbsolutePath != "/downloads/windows/Socialz-Windows-" + m.version + ".zip" ||
                 m.sha256 == null || !Regex.IsMatch(m.sha256, @"\A[0-9a-fA-F]{64}\z") || m.size < 1 || m.size > MaxPackage)
