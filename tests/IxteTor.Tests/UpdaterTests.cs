@@ -8,7 +8,7 @@ namespace IxteTor.Tests;
 
 /// <summary>Job 10: SocialzUpdater.exe run as the app runs it, from a folder with package.zip and release.json.</summary>
 public class UpdaterTests : PackageFolder {
-    private static readonly string Updater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SocialzUpdater.exe");
+    private static readonly string Updater = Path.Combine(Path.GetDirectoryName(typeof(UpdaterTests).Assembly.Location)!, "SocialzUpdater.exe");
 
     private static int Run(string exe, string arguments, string folder) {
         using var process = Process.Start(new ProcessStartInfo(exe, arguments) { UseShellExecute = false, WorkingDirectory = folder })!;
