@@ -1,18 +1,51 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 namespace IxteTor.Tests;
 
-/// <summary>Jobs 1 to 7: Program's window, driven through the WebView2 stand-in's line.</summary>
+/// <summary>
+/// Jobs 1 to 9: Program's window, driven through the WebView2 stand-in's line; jobs 8 and 9 need the
+/// update service's stand-in (stubs/with-stubs).
+/// </summary>
 public class WindowTests {
     private const string App = "https://socialz.selrovan.co.uk";
     private static readonly Type Program = typeof(Updates).Assembly.GetType("IxteTor.Program")!;
+
+    /// <summary>
+    /// Windows Forms work runs on one thread, as in the program: under Mono the synchronization context
+    /// hands every continuation to the first thread that used it.
+    /// </summary>
+    private static readonly BlockingCollection<Action> Ui = new();
+
+    static WindowTests() {
+        var thread = new Thread(() => {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var work in Ui.GetConsumingEnumerable()) work();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    private static void OnUiThread(Action action) {
+        Exception? failure = null;
+        using var done = new ManualResetEventSlim();
+        Ui.Add(() => {
+            try { action(); } catch (Exception ex) { failure = ex; }
+            done.Set();
+        });
+        done.Wait();
+        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+    }
 
     /// <summary>Captions and texts of the message boxes closed while an action ran.</summary>
     private readonly List<string> boxes = new();
@@ -38,8 +71,7 @@ public class WindowTests {
     }
 
     /// <summary>Shows Program's window, waits for its page and hands it to the test.</summary>
-    private void WithWindow(Action<Form, WebView2, Func<string, string[]>> test) {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+    private void WithWindow(Action<Form, WebView2, Func<string, string[]>> test) => OnUiThread(() => {
         using var window = (Form)Activator.CreateInstance(Program.GetNestedType("SocialzWindow", BindingFlags.NonPublic)!)!;
         window.Show();
         var webView = window.Controls.OfType<WebView2>().Single();
@@ -53,15 +85,17 @@ public class WindowTests {
             return page.Text.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
         });
         window.Close();
-    }
+    });
 
     [Fact]
     public void SecondLaunchSaysTheAppIsAlreadyOpen() {
         using var mutex = new Mutex(true, @"Local\IxteTorDesktop", out bool created);
         Assert.True(created);
-        ClosingBoxes(() => Program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null));
+        OnUiThread(() => {
+            ClosingBoxes(() => Program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null));
+            Assert.Empty(Application.OpenForms);
+        });
         Assert.StartsWith("IxteTor: Socialz is already open.", Assert.Single(boxes));
-        Assert.Empty(Application.OpenForms);
     }
 
     [Fact]
@@ -127,4 +161,35 @@ public class WindowTests {
         type("about:blank");
         Assert.Equal("State: Deny", type("ask camera")[1]);
     });
+
+    private static Button UpdatePending(Form window) {
+        var button = window.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single();
+        Pump(() => button.Visible);
+        return button;
+    }
+
+    [Fact]
+    public async Task UpdatePendingShowsWhenTheServiceHasANewerVersion() {
+        Assert.Equal("1.3.3", (await Updates.CheckAsync()).version);
+        WithWindow((window, webView, type) => Assert.True(UpdatePending(window).Enabled));
+    }
+
+    [Fact]
+    public async Task UpdateDownloadsAVerifiedPackageOnlyWhenConfirmed() {
+        var release = await Updates.CheckAsync();
+        string archive = Path.GetTempFileName();
+        try {
+            await Updates.DownloadAsync(release, archive);
+            Updates.Verify(archive, release);
+        } finally {
+            File.Delete(archive);
+        }
+        WithWindow((window, webView, type) => {
+            var button = UpdatePending(window);
+            ClosingBoxes(button.PerformClick);
+            Assert.StartsWith("Update Socialz: Install Socialz 1.3.3 and restart the app?", Assert.Single(boxes));
+            Assert.True(button.Enabled && window.Visible);
+            Assert.Equal("Update pending", button.Text);
+        });
+    }
 }
