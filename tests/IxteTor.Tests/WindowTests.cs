@@ -50,7 +50,7 @@ public class WindowTests {
     /// <summary>Captions and texts of the message boxes closed while an action ran.</summary>
     private readonly List<string> boxes = new();
 
-    internal static void Pump(Func<bool> until) {
+    private static void Pump(Func<bool> until) {
         for (var end = DateTime.UtcNow.AddSeconds(30); !until(); Thread.Sleep(10)) {
             if (DateTime.UtcNow > end) throw new TimeoutException();
             Application.DoEvents();
