@@ -12,7 +12,7 @@ public abstract class PackageFolder : IDisposable {
 
     public void Dispose() => Directory.Delete(Dir, true);
 
-    protected string Zip(string name, IEnumerable<string> entries, Func<string, byte[]>? content = null) {
+    protected string Zip(string name, IEnumerable<string> entries, Func<string, byte[]?>? content = null) {
         string path = Path.Combine(Dir, name);
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         foreach (string entry in entries) {

@@ -21,7 +21,7 @@ public class UpdaterTests : PackageFolder {
         string work = Folder("work");
         File.Copy(Updater, Path.Combine(work, "SocialzUpdater.exe"));
         // The packaged IxteTor.exe is a copy of the updater, which ends at once when restarted.
-        string archive = Zip("work/package.zip", Entries(), entry => entry == "IxteTor/IxteTor.exe" ? File.ReadAllBytes(Updater) : System.Text.Encoding.UTF8.GetBytes("new " + entry));
+        string archive = Zip("work/package.zip", Entries(), entry => entry == "IxteTor/IxteTor.exe" ? File.ReadAllBytes(Updater) : null);
         File.WriteAllText(Path.Combine(work, "release.json"), new JavaScriptSerializer().Serialize(Manifest(archive)));
         string install = Folder("install with spaces", "IxteTor.exe", "README.txt", "runtimes/win-x64/native/WebView2Loader.dll");
         int exited;
