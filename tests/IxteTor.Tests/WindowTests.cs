@@ -107,11 +107,9 @@ public class WindowTests {
 
     [Fact]
     public void NavigationStaysOnTheAppAndSignInOnly() => WithWindow((window, webView, type) => {
-        string[] HandedToBrowser(string url) {
+        void HandedToBrowser(string url) {
             string before = webView.CoreWebView2.Source;
-            string[] shown = type(url);
-            Assert.Equal(new[] { before, "Win32Exception: Cannot find the specified file" }, shown);
-            return shown;
+            Assert.Equal(new[] { before, "Win32Exception: Cannot find the specified file" }, type(url));
         }
         Assert.Equal(new[] { App + "/feed", "Navigated" }, type(App + "/feed"));
         HandedToBrowser("https://socialz.selrovan.co.uk:8443/feed");
