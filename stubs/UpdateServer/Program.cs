@@ -13,7 +13,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
 const string Host = "socialz.selrovan.co.uk";
-// The app's package, as Updates.Files (001_IxteTor/src/UpdatePackage.cs) lists it.
+// The app's package, as Updates.Files (IxteTor/src/UpdatePackage.cs) lists it.
 string[] files = { "IxteTor.exe", "IxteTor.exe.config", "SocialzUpdater.exe", "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "WebView2Loader.dll", "runtimes/win-x64/native/WebView2Loader.dll", "README.txt" };
 string version = args.Length > 2 ? args[2] : "1.3.3";
 string packagePath = "/downloads/windows/Socialz-Windows-" + version + ".zip";
