@@ -6,7 +6,7 @@ using Xunit;
 
 namespace IxteTor.Tests;
 
-/// <summary>Job 10: SocialzUpdater.exe run as the app runs it, from a folder with package.zip and release.json.</summary>
+/// <summary>SocialzUpdater.exe run as the app runs it, from a folder with package.zip and release.json.</summary>
 public class UpdaterTests : PackageFolder {
     private static readonly string Updater = Path.Combine(Path.GetDirectoryName(typeof(UpdaterTests).Assembly.Location)!, "SocialzUpdater.exe");
 

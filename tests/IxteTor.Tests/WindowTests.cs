@@ -14,8 +14,8 @@ using Xunit;
 namespace IxteTor.Tests;
 
 /// <summary>
-/// Jobs 1 to 9: Program's window, driven through the WebView2 stand-in's line; jobs 8 and 9 need the
-/// update service's stand-in (stubs/with-stubs).
+/// Program's window, driven through the WebView2 stand-in's line; the update tests need the update
+/// service's stand-in (stubs/with-stubs).
 /// </summary>
 public class WindowTests {
     private const string App = "https://socialz.selrovan.co.uk";
