@@ -89,11 +89,11 @@ namespace IxteTor
         internal static ReleaseManifest Parse(string json)
         {
             ReleaseManifest m = new JavaScriptSerializer().Deserialize<ReleaseManifest>(json);
-            Version v; Uri uri;
+            Uri uri;
             // The URL must be exactly the expected https host, default port and path built from
             // the version, with no credentials, query or fragment. The hash must be 64 hex digits
             // and the size must be from 1 byte up to MaxPackage (32 MiB).
-            if (m == null || !System.Version.TryParse(m.version, out v) || !Uri.TryCreate(m.url, UriKind.Absolute, out uri) ||
+            if (m == null || !System.Version.TryParse(m.version, out _) || !Uri.TryCreate(m.url, UriKind.Absolute, out uri) ||
                 uri.Scheme != "https" || uri.Host != "socialz.selrovan.co.uk" || !uri.IsDefaultPort || !string.IsNullOrEmpty(uri.UserInfo) ||
                 !string.IsNullOrEmpty(uri.Query) || !string.IsNullOrEmpty(uri.Fragment) ||
                 uri.AbsolutePath != "/downloads/windows/Socialz-Windows-" + m.version + ".zip" ||
