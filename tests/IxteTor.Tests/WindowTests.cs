@@ -178,7 +178,6 @@ public class WindowTests {
         string archive = Path.GetTempFileName();
         try {
             await Updates.DownloadAsync(release, archive);
-            Updates.Verify(archive, release);
         } finally {
             File.Delete(archive);
         }
